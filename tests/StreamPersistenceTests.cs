@@ -35,5 +35,20 @@ namespace PelveRix.Tests
             Assert.Equal(Result.Create, new StreamPersistence<Settings>(null).Load(out loaded));
         }
 
+        [Fact]
+        public void FileStreamLoadsAfterEachSave()
+        {
+            using (FileStream stream = new FileStream(Files.NewPath(), FileMode.Create, FileAccess.ReadWrite))
+            {
+                StreamPersistence<Settings> persistence = new StreamPersistence<Settings>(stream);
+
+                for (int counter = 1; counter <= 2; counter++)
+                {
+                    Assert.Equal(Result.Succeded, persistence.Save(new Settings { Counter = counter }));
+                    Assert.Equal(Result.Succeded, persistence.Load(out Settings loaded));
+                    Assert.Equal(counter, loaded.Counter);
+                }
+            }
+        }
     }
 }

@@ -873,7 +873,9 @@ namespace PelveRix.IO
         {
             MemoryStream newStream = null;
 
-            using (BinaryReader reader = new BinaryReader(stream))
+            stream.Position = 0;
+
+            using (BinaryReader reader = new BinaryReader(stream, Encoding.UTF8, true))
             {
                 MemoryStream ns = new MemoryStream();
 
@@ -963,9 +965,8 @@ namespace PelveRix.IO
 
                         if (debugStream == null)
                         {
-                            // Copying reads from the current position, so data before it is
-                            // skipped; ToArray on a MemoryStream that is passed in returns every
-                            // byte.
+                            // Copying reads the whole stream from its start and leaves it open,
+                            // as ToArray does on a MemoryStream that is passed in.
                             debugStream = Stream2MemoryStream(streamData);
                         }
 
