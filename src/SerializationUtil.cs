@@ -10,7 +10,7 @@ namespace PelveRix
 {
     /// <summary>
     /// Writes objects as XML whose root is renamed to Root, with name and type attributes, and
-    /// reads such XML back by renaming the root to the target type's name.
+    /// reads such XML back by renaming the root to the target type's root name.
     /// </summary>
     public class SerializationUtil
     {
@@ -90,8 +90,9 @@ namespace PelveRix
         }
 
         /// <summary>
-        /// Any root name is accepted, because the root is renamed to the short type name of pObject
-        /// before deserializing. pObject must be non-null, since its type chooses the serializer.
+        /// Any root name is accepted, because the root is renamed to the root name that XmlSerializer
+        /// expects for pObject's type before deserializing. pObject must be non-null, since its type
+        /// chooses the serializer.
         /// </summary>
         public static void DeserializeObject(ref object pObject, string pXmlizedString)
         {
@@ -106,12 +107,13 @@ namespace PelveRix
 
                 XmlElement xmlElem = xmlDoc.DocumentElement;
 
-                // The root is renamed to the short type name, which matches what XmlSerializer
-                // expects unless the type has an XmlRoot attribute giving another name.
-                string rootName = pObject.GetType().Name;
+                // The root is renamed to the name XmlSerializer expects, such as ArrayOfInt for a
+                // List<int> or the name and namespace given by an XmlRoot attribute.
+                XmlTypeMapping rootMapping = new XmlReflectionImporter().ImportTypeMapping(pObject.GetType());
+                string rootName = rootMapping.ElementName;
 
                 // create a new root element
-                XmlElement rootElement = xmlDoc.CreateElement( rootName);
+                XmlElement rootElement = xmlDoc.CreateElement( rootName, rootMapping.Namespace);
 
                 // set the serialized data as inner text
                 string mySerializedData = xmlElem.InnerXml;

@@ -25,6 +25,10 @@ namespace PelveRix.Tests
             Settings read = new PersistAndSync<Settings>(new FilePersistence<Settings>(path));
             Assert.Equal("alpha", read.Name);
             Assert.Equal(3, read.Counter);
+
+            // A save that fails to serialize must not leave the file open.
+            Assert.Equal(PersistAndSync<object>.PersistResult.Failed, new FilePersistence<object>(path).Save(new Settings()));
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -35,6 +39,7 @@ namespace PelveRix.Tests
             FilePersistence<Settings> persistence = new FilePersistence<Settings>(path);
 
             Assert.Equal(Result.Retry, persistence.Load(out Settings ignored));
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             PersistAndSync<Settings> loaded = new PersistAndSync<Settings>(persistence);
             File.WriteAllText(path, "<Settings><Name>fixed</Name><Counter>7</Counter></Settings>");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Linq;
 using Xunit;
@@ -20,6 +21,10 @@ namespace PelveRix.Tests
             SerializationUtil.DeserializeObject(ref read, xml);
             Assert.Equal("n", ((Settings)read).Name);
             Assert.Equal(5, ((Settings)read).Counter);
+
+            object list = new List<int>();
+            SerializationUtil.DeserializeObject(ref list, SerializationUtil.SerializeObject(new List<int> { 1, 2 }));
+            Assert.Equal(new[] { 1, 2 }, (List<int>)list);
         }
 
         [Fact]

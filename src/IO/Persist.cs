@@ -174,7 +174,7 @@ namespace PelveRix.IO
         /// Set while a Created or Changed reload is pending and cleared only when that reload
         /// succeeds; the sync handlers wait on it so reloads never overlap.
         /// </summary>
-        protected bool processingUpdate = false;
+        protected volatile bool processingUpdate = false;
 
         /// <summary>
         /// When true, this instance writes the object back to the store whenever the synchronizer
@@ -452,7 +452,7 @@ namespace PelveRix.IO
             if (LoadFromPersistence() == PersistResult.Succeded)
             {
                 // Object is read again after the load, so after holds the newly loaded value.
-                Changed(tempObject, Object);
+                Changed?.Invoke(tempObject, Object);
 
                 processingUpdate = false;
 
@@ -470,7 +470,7 @@ namespace PelveRix.IO
             // if the load succeded, notify the outside world
             if (LoadFromPersistence() == PersistResult.Succeded)
             {
-                Created(Object);
+                Created?.Invoke(Object);
 
                 processingUpdate = false;
 
@@ -731,15 +731,13 @@ namespace PelveRix.IO
                     try
                     {
                         XmlSerializer xs = new XmlSerializer(typeof(T));
-                        XmlTextReader readFile = new XmlTextReader(this.Path);
+                        using XmlTextReader readFile = new XmlTextReader(this.Path);
                         // A null resolver stops the reader from fetching external DTDs or
                         // entities.
                         readFile.XmlResolver = null;
 
                         object o = xs.Deserialize(readFile);
 
-                        // The reader is not closed when Deserialize throws; the catch only logs
-                        // and asks for a retry.
                         readFile.Close();
 
                         if (o != null)
@@ -769,11 +767,10 @@ namespace PelveRix.IO
                 try
                 {
                     XmlSerializer xs = new XmlSerializer(typeof(T));
-                    XmlTextWriter writeFile = null;
 
                     // XmlTextWriter creates the file or truncates an existing one before writing,
                     // so a failed serialize can leave it empty or partial.
-                    writeFile = new XmlTextWriter(Path, System.Text.Encoding.UTF8);
+                    using XmlTextWriter writeFile = new XmlTextWriter(Path, System.Text.Encoding.UTF8);
 
                     xs.Serialize(writeFile, targetObject);
                     writeFile.Flush();
