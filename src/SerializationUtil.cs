@@ -134,11 +134,11 @@ namespace PelveRix
                 // normalized while reading.
                 xmlTextReader.WhitespaceHandling = WhitespaceHandling.Significant;
                 xmlTextReader.Normalization = true;
-                object newOjb = xs.Deserialize(xmlTextReader);
+                object newObj = xs.Deserialize(xmlTextReader);
 
                 // The caller gets a new instance; the object that was passed in is only used to
                 // find the type.
-                pObject = newOjb;
+                pObject = newObj;
             }
             catch(Exception e)
             {

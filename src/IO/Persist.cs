@@ -921,20 +921,20 @@ namespace PelveRix.IO
             // is saved in new file format
             if (data.Length > 0)
             {
-                string globalPanelsString = Encoding.UTF8.GetString(data);
+                string dataString = Encoding.UTF8.GetString(data);
 
-                int startIndex = globalPanelsString.IndexOf("<");
-                int lastIndex = globalPanelsString.LastIndexOf(">");
+                int startIndex = dataString.IndexOf("<");
+                int lastIndex = dataString.LastIndexOf(">");
 
                 if (startIndex >= 0 && lastIndex > startIndex)
                 {
                     // For example, "ab<x/>cd" has its first '<' at 2 and last '>' at 5, so
                     // Substring(2, 4) gives "<x/>".
-                    globalPanelsString = globalPanelsString.Substring(startIndex, (lastIndex - startIndex) + 1);
+                    dataString = dataString.Substring(startIndex, (lastIndex - startIndex) + 1);
 
-                    ret = Encoding.UTF8.GetBytes(globalPanelsString);
+                    ret = Encoding.UTF8.GetBytes(dataString);
 
-                    xmlString = globalPanelsString;
+                    xmlString = dataString;
                 }
             }
 
@@ -1017,8 +1017,8 @@ namespace PelveRix.IO
                     // after it.
                     streamData.SetLength(0);
 
-                    byte[] myByteStream = Encoding.UTF8.GetBytes(xmlString);
-                    streamData.Write(myByteStream, 0, myByteStream.Length);
+                    byte[] myBytes = Encoding.UTF8.GetBytes(xmlString);
+                    streamData.Write(myBytes, 0, myBytes.Length);
 
                 }
                 catch (Exception e)
