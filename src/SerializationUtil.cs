@@ -51,14 +51,8 @@ namespace PelveRix
 
                 MemoryStream memoryStream = new MemoryStream();
                 XmlSerializer xs = new XmlSerializer(pObject.GetType());
-                XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
 
-                // Serializes straight into the memory stream; the XmlTextWriter wraps the same
-                // stream, so BaseStream below returns it.
                 xs.Serialize(memoryStream, pObject);
-
-                // this is to get rid of the 256 max string limit
-                memoryStream = (MemoryStream)xmlTextWriter.BaseStream;
 
                 // The bytes may start with a UTF-8 byte order mark, which UTF8Encoding.GetString
                 // does not remove.
@@ -127,7 +121,6 @@ namespace PelveRix
 
                 XmlSerializer xs = new XmlSerializer(pObject.GetType());
                 MemoryStream memoryStream = new MemoryStream(StringToUTF8ByteArray(pXmlizedString));
-                XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
                 XmlTextReader xmlTextReader = new XmlTextReader(memoryStream);
                 xmlTextReader.XmlResolver = null;
                 // Insignificant whitespace is skipped and line endings and attribute values are

@@ -879,18 +879,13 @@ namespace PelveRix.IO
                 const int bufferSize = 1024;
                 byte[] buffer = new byte[bufferSize];
                 int read;
-                int total = 0;
 
                 while ((read = reader.Read(buffer, 0, bufferSize)) > 0)
                 {
                     ns.Write(buffer, 0, read);
-                    total += read;
                 }
 
                 ns.Position = 0;
-                byte[] dataArray = new byte[total];
-
-                ns.Read(dataArray, 0, total);
 
                 newStream = ns;
             }
